@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SpriteSheetGen;
+
+public partial class App : Application
+{
+}
