@@ -9,7 +9,7 @@ using System.Text.Json;
 
 namespace SpriteSheetGen;
 
-public partial class MainWindow : System.Windows.Window
+public partial class MainWindow : Window
 {
     private const string VirtualHost = "ahk.localhost";
     private const string IndexResourceName = "SpriteSheetGen.Pages.index.html";
@@ -25,7 +25,7 @@ public partial class MainWindow : System.Windows.Window
     /// Host objects, handlers and settings are all in place before the first navigation, so the
     /// page never runs without them.
     /// </summary>
-    private async void MainWindow_Loaded(object sender, System.Windows.RoutedEventArgs e)
+    private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         var userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SpriteSheetGen", "WebView2");
         var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
