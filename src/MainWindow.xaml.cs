@@ -119,10 +119,10 @@ public partial class MainWindow : Window
     {
         // Window state can change before the browser core exists; skip script calls until then.
         if (WebView.CoreWebView2 == null) return;
-        var cls = WindowState == WindowState.Maximized
+        var script = WindowState == WindowState.Maximized
             ? "document.body.classList.add('ahk-maximized')"
             : "document.body.classList.remove('ahk-maximized')";
-        WebView.CoreWebView2.ExecuteScriptAsync(cls);
+        WebView.CoreWebView2.ExecuteScriptAsync(script);
     }
 
     public void SavePng(string base64)
